@@ -11,7 +11,7 @@ namespace AlreVex;
 /// <summary>The tray app: one controller turns printer states into a window
 /// and a tray tooltip. Closing the window hides it; the app stays until Quit
 /// or shutdown.</summary>
-public sealed class App : Application
+public sealed partial class App : Application
 {
     public override void Initialize()
     {
@@ -132,10 +132,6 @@ public sealed class App : Application
 
         base.OnFrameworkInitializationCompleted();
     }
-
-    /// <summary>When set, a signal on this brings the window forward.</summary>
-    public static System.Threading.EventWaitHandle? Show;
-    public static bool Background;
 
     private void ShowWindow(Controller app)
     {

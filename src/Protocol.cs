@@ -13,7 +13,7 @@ public sealed record Done(string Order, PrintStatus Status, string? Error);
 /// <summary>The one HTTP conversation with DrariRo.</summary>
 public sealed class Api(Uri server, string? token)
 {
-    public static readonly Uri Live = new("https://drariro.example/");
+    public static readonly Uri Live = new(Environment.GetEnvironmentVariable("DRARIRO_SERVER") ?? "https://drariro.example/");
 
     /// <summary>
     /// One client for the app's whole life. The 40-second timeout covers every call, label

@@ -143,7 +143,7 @@ public sealed partial class WindowsPlatform : IPlatform
         string? refused = null;
         try
         {
-            using var label = new LabelDocument(pdf, render: true);
+            using var label = new LabelDocument(pdf, addLogo: true);
             // The first page's size decides the paper for the whole job.
             var sizes = label.PaperOf(0)
                 ?? throw new AppError("This label isn't 4x6 or A4. " +
@@ -247,6 +247,31 @@ public sealed partial class WindowsPlatform : IPlatform
                 GetDeviceCaps(hdc, 110), GetDeviceCaps(hdc, 111),
                 GetDeviceCaps(hdc, 112), GetDeviceCaps(hdc, 113),
                 GetDeviceCaps(hdc, 8), GetDeviceCaps(hdc, 10));
+
+        /// <summary>Draws the dots at the printable area's origin, one dot per device dot, as a
+        /// 1-bit top-down DIB whose set bits are black.</summary>
+        public static unsafe void Draw(nint hdc, Dots dots)
+        {
+            // Rows of a DIB are padded to whole 32-bit words.
+            var stride = (dots.Width + 31) / 32 * 4;
+            var bits = new byte[stride * dots.Height];
+            for (var y = 0; y < dots.Height; y++)
+                for (var x = 0; x < dots.Width; x++)
+                    if (dots.Black[y * dots.Width + x])
+                        bits[y * stride + x / 8] |= (byte)(0x80 >> (x % 8));
+            // BITMAPINFOHEADER (a negative height is top-down; 1 plane, 1 bit), then the palette:
+            // white for 0, black for 1.
+            int[] info = [40, dots.Width, -dots.Height, 1 | 1 << 16, 0, bits.Length, 0, 0, 2, 2, 0xFFFFFF, 0];
+            fixed (byte* b = bits)
+            fixed (int* i = info)
+            {
+                if (StretchDIBits(hdc, 0, 0, dots.Width, dots.Height, 0, 0, dots.Width, dots.Height,
+                        b, i, 0, 0x00CC0020) == 0)
+                {
+                    throw new InvalidOperationException("The printer didn't take the label.");
+                }
+            }
+        }
     }
 
     /// <summary>Extra entropy for DPAPI; not a secret.</summary>

@@ -2,6 +2,9 @@ namespace AlreVex;
 
 public sealed record Job(string Id, string OrderName);
 
+// The latest label: which order, whether it was sent, and when.
+public sealed record Printed(string Order, bool Sent, DateTime Time);
+
 public static class Papers {
   public static string Name(this Paper p) => p == Paper.A4 ? "A4" : "4x6";
 
