@@ -208,4 +208,55 @@ public class JobTests
         app.SetOpensAtLogin(false);
         Assert.False(app.OpensAtLogin);
     }
+
+    [Fact]
+    public async Task SelfUpdateReplacesTheExecutableAndRestarts()
+    {
+        var folder = AppFolder();
+        var exe = Path.Combine(folder, "DrariRo Print");
+        File.WriteAllText(exe, "old");
+        var said = Path.Combine(folder, "started with");
+        var script = $"#!/bin/sh\necho \"$@\" > '{said}'\n#{new string('x', 1_000_000)}\n";
+        var zip = Path.Combine(Folder(), "DrariRo Print 9.9.9.zip");
+        File.WriteAllBytes(zip, Zip((Updater.ExeName, System.Text.Encoding.UTF8.GetBytes(script)), ("notes.txt", [1])));
+        await using var server = await Running.Start("--update", zip, "--update-version", "9.9.9");
+        var app = await Ready(server);
+        // As App joins them.
+        app.Install = async update =>
+        {
+            await Updater.Install(update, server.Uri, exe, Path.Combine(folder, "update"));
+            Updater.Restart(exe);
+        };
+        await app.CheckOnce();
+        Assert.Equal("old", File.ReadAllText(exe + ".old"));
+        Assert.True(File.Exists(Path.Combine(folder, "notes.txt")));
+        for (var wait = 0; wait < 100 && !File.Exists(said); wait++) await Task.Delay(100);
+        var arguments = File.ReadAllText(said).Split(' ', StringSplitOptions.TrimEntries);
+        Assert.Equal(["--background", "--after-update", Environment.ProcessId.ToString()], arguments);
+        // What the new copy's Program.Main does first, here for an old copy that takes a second to quit.
+        using var old = System.Diagnostics.Process.Start("sleep", "1");
+        var started = DateTime.Now;
+        Updater.AfterUpdate([.. arguments[..^1], old.Id.ToString()], exe);
+        Assert.True(old.HasExited && DateTime.Now - started > TimeSpan.FromSeconds(.5));
+        Assert.False(File.Exists(exe + ".old"));
+    }
+
+    [Fact]
+    public async Task ACopyInTheTempFolderAsksToBeMovedOnce()
+    {
+        var zip = Path.Combine(Folder(), "update.zip");
+        File.WriteAllBytes(zip, Zip((Updater.ExeName, new byte[1_000_000])));
+        await using var server = await Running.Start("--update", zip, "--update-version", "9.9.9");
+        var app = await Ready(server);
+        var tries = 0;
+        app.Install = update =>
+        {
+            tries++;
+            return Updater.Install(update, server.Uri, Path.Combine(Folder(), "DrariRo Print"), Folder());
+        };
+        await app.CheckOnce();
+        await app.CheckOnce();
+        Assert.Equal(1, tries);
+        Assert.StartsWith("Version 9.9.9 is ready. To get updates automatically, quit DrariRo Print, move it", app.Message);
+    }
 }

@@ -66,6 +66,28 @@ public static class Setup
         return app;
     }
 
+    /// <summary>A zip of the given files, each marked executable as a Unix zip tool would.</summary>
+    public static byte[] Zip(params (string Name, byte[] Data)[] files)
+    {
+        var memory = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(memory, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var (name, data) in files)
+            {
+                var entry = zip.CreateEntry(name);
+                entry.ExternalAttributes = 0b111_101_101 << 16;
+                using var stream = entry.Open();
+                stream.Write(data);
+            }
+        }
+
+        return memory.ToArray();
+    }
+
+    /// <summary>A folder for a copy of the app to replace, outside the temp folder.</summary>
+    public static string AppFolder()
+        => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "copies", Guid.NewGuid().ToString("N"))).FullName;
+
     public static byte[] Label(string content = "0 g 40 200 200 120 re f\n") => MiniPdf.Page(288, 432, content);
 }
 
