@@ -51,7 +51,7 @@ public sealed class Mark : Control
         using var bitmap = new RenderTargetBitmap(new PixelSize(size, size));
         bitmap.Render(content);
         var png = new MemoryStream();
-        bitmap.Save(png);
+        bitmap.Save(png, PngBitmapEncoderOptions.Default);
         png.Position = 0;
         return new WindowIcon(png);
     }
