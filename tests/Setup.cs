@@ -16,10 +16,11 @@ public static class Setup
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("drariro tests ").FullName;
 
-    /// <summary>Settings, token, registry and printed pages all go under a folder of this run's.</summary>
+    /// <summary>Settings, token, registry, printed pages and the temp folder all go under a folder of this run's.</summary>
     [ModuleInitializer]
     public static void Isolate()
     {
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Root, "temp")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "printers.txt"), Path.Combine(Root, "printers.txt"));
         Environment.SetEnvironmentVariable("DRARIRO_PRINTERS", Path.Combine(Root, "printers.txt"));
@@ -85,8 +86,7 @@ public static class Setup
     }
 
     /// <summary>A folder for a copy of the app to replace, outside the temp folder.</summary>
-    public static string AppFolder()
-        => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "copies", Guid.NewGuid().ToString("N"))).FullName;
+    public static string AppFolder() => Directory.CreateDirectory(Path.Combine(Root, "copies", Guid.NewGuid().ToString("N"))).FullName;
 
     public static byte[] Label(string content = "0 g 40 200 200 120 re f\n") => MiniPdf.Page(288, 432, content);
 }
