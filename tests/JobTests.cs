@@ -63,8 +63,7 @@ public class JobTests
     public async Task ChooseTheLabelPrinter()
     {
         await using var server = await Running.Start();
-        var app = Controller(server.Uri);
-        await app.Connect(server.Code);
+        var app = await Connected(server);
         Assert.Equal(["Label Printer", "Office Printer", "Plain Printer"], app.Printers);
         app.ChoosePrinter("Office Printer");
         Assert.True(app.PrinterFound);
@@ -79,8 +78,7 @@ public class JobTests
     public async Task PrintATestLabel()
     {
         await using var server = await Running.Start();
-        var app = Controller(server.Uri);
-        await app.Connect(server.Code);
+        var app = await Connected(server);
         app.ChoosePrinter("Office Printer");
         var office = Pages("Office Printer").Length;
         await app.PrintTest();
@@ -102,8 +100,7 @@ public class JobTests
     public async Task ConfirmTheTestLabelThenTurnAutoPrintOnAndOff()
     {
         await using var server = await Running.Start();
-        var app = Controller(server.Uri);
-        await app.Connect(server.Code);
+        var app = await Connected(server);
         app.ChoosePrinter("Label Printer");
         app.SetAuto(true);
         Assert.False(app.Auto);
@@ -161,8 +158,7 @@ public class JobTests
         Assert.Contains("/print/next {\"autoPrint\":false", server.Requests.Last());
 
         await using var other = await Running.Start();
-        app = Controller(other.Uri);
-        await app.Connect(other.Code);
+        app = await Connected(other);
         await app.Disconnect();
         Assert.DoesNotContain(other.Requests, request => request.StartsWith("/print/next"));
     }

@@ -55,11 +55,18 @@ public static class Setup
         return new Controller(new WindowsPlatform(), server, settings ?? Path.Combine(Folder(), "settings.json"));
     }
 
-    /// <summary>Connected, with the label printer tested and confirmed, and auto-print on.</summary>
-    public static async Task<Controller> Ready(Running server)
+    /// <summary>A controller as App makes it, connected with the stand-in's code.</summary>
+    public static async Task<Controller> Connected(Running server)
     {
         var app = Controller(server.Uri);
         await app.Connect(server.Code);
+        return app;
+    }
+
+    /// <summary>Connected, with the label printer tested and confirmed, and auto-print on.</summary>
+    public static async Task<Controller> Ready(Running server)
+    {
+        var app = await Connected(server);
         app.ChoosePrinter("Label Printer");
         await app.PrintTest();
         app.ConfirmTest();
