@@ -113,7 +113,7 @@ public sealed class Api(Uri server, string? token)
     }
 
     /// <summary>The queue's label as a PDF.</summary>
-    public Task<byte[]> Label(string id) => Post("label", new { id, browsers = new[] { "4x6", "A4" } });
+    public Task<byte[]> Label(string id) => Post("label", new { id, labelSizes = new[] { "4x6", "A4" } });
 
     /// <summary>
     /// How the print went.

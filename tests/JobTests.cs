@@ -126,6 +126,7 @@ public class JobTests
         Assert.Equal(0, await app.CheckOnce());
         Assert.Equal(("#1001", true), (app.Printed!.Order, app.Printed.Sent));
         Assert.True(Bmp(Assert.Single(Pages("Label Printer").Except(before))).Black > 20_000);
+        Assert.Contains(server.Requests, request => request.StartsWith("/print/label") && request.Contains("\"labelSizes\":[\"4x6\",\"A4\"]"));
         Assert.Contains(server.Requests, request => request.StartsWith("/print/report") && request.Contains("\"SENT\""));
 
         File.WriteAllText(Path.Combine(server.Jobs, "#1002.pdf"), "not a PDF");
