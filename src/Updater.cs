@@ -141,13 +141,22 @@ public static class Updater
             var folder = Path.GetDirectoryName(update)!;
             foreach (var file in Directory.GetFiles(folder))
             {
+                var target = Path.Combine(Path.GetDirectoryName(exe)!, Path.GetFileName(file));
                 try
                 {
-                    File.Copy(file, Path.Combine(
-                        Path.GetDirectoryName(exe)!, Path.GetFileName(file)), true);
+                    File.Copy(file, target, true);
+                }
+                // A file the running app holds can't be overwritten, which is harmless only when it
+                // already holds the update's bytes.
+                catch (Exception) when (File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(file)))
+                {
                 }
                 catch (Exception)
                 {
+                    // The new executable must not run beside an outdated file, so the old one is
+                    // put back and the install fails.
+                    File.Move(old, exe, true);
+                    throw;
                 }
             }
         }

@@ -140,4 +140,28 @@ public class RuleTests
         Assert.Equal([exe], Directory.GetFileSystemEntries(folder));
         Assert.Equal("old", File.ReadAllText(exe));
     }
+
+    [Theory]
+    [InlineData(new byte[] { 1 }, false)]
+    [InlineData(new byte[] { 2 }, true)]
+    public async Task ALibraryTheAppHoldsFailsTheInstallUnlessItIsTheUpdatesOwn(byte[] held, bool installs)
+    {
+        var zip = Zip((Updater.ExeName, new byte[1_000_000]), ("libpdfium.so", [2]));
+        await using var server = await Canned.Start(200, zip);
+        var update = new Update("2.0.0", "/downloads/u.zip", Convert.ToHexString(SHA256.HashData(zip)), zip.Length);
+        var folder = AppFolder();
+        var exe = Path.Combine(folder, "DrariRo Print");
+        File.WriteAllText(exe, "old");
+        var library = Path.Combine(folder, "libpdfium.so");
+        File.WriteAllBytes(library, held);
+        // Held as the running app holds its libraries: others may read it, not write it.
+        using (File.Open(library, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            var install = Updater.Install(update, server.Uri, exe, Path.Combine(folder, "update"));
+            if (installs) await install;
+            else await Assert.ThrowsAnyAsync<IOException>(() => install);
+        }
+
+        Assert.Equal(installs ? 1_000_000 : 3, new FileInfo(exe).Length);
+    }
 }
