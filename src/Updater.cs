@@ -147,7 +147,8 @@ public static class Updater
                     File.Copy(file, target, true);
                 }
                 // A file the running app holds can't be overwritten, which is harmless only when it
-                // already holds the update's bytes.
+                // already holds the update's bytes. One that can't be read fails the filter too, and
+                // so counts as outdated.
                 catch (Exception) when (File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(file)))
                 {
                 }
