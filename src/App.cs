@@ -80,8 +80,8 @@ public sealed partial class App : Application
 
             void ShowStatus()
             {
-                status.Header = app.Status.Item1;
-                tray.ToolTipText = $"DrariRo Print: {app.Status.Item1}";
+                status.Header = app.Status.Title;
+                tray.ToolTipText = $"DrariRo Print: {app.Status.Title}";
                 // The icon is rebuilt only when readiness flips, not on every Changed.
                 if (trayOn != app.Ready)
                 {

@@ -110,23 +110,23 @@ public sealed class LabelDocument : IDisposable
                 var scale = Math.Min(1, Math.Min(area.PaperWidth / area.DpiX * 72 / w, area.PaperHeight / area.DpiY * 72 / h));
                 // For example, a 288 × 432 point label on a 4 × 6 page at 203 dpi has scale 1 and
                 // gives 812 × 1218 dots.
-                var rendered = (int)Math.Round(w * scale * area.DpiX / 72);
-                var outer = (int)Math.Round(h * scale * area.DpiY / 72);
+                var pw = (int)Math.Round(w * scale * area.DpiX / 72);
+                var ph = (int)Math.Round(h * scale * area.DpiY / 72);
                 // Centred on the paper, then moved into the printable area's coordinates by
                 // subtracting its offset.
-                var x = (area.PaperWidth - rendered) / 2 - area.OffsetX;
-                var y = (area.PaperHeight - outer) / 2 - area.OffsetY;
+                var x = (area.PaperWidth - pw) / 2 - area.OffsetX;
+                var y = (area.PaperHeight - ph) / 2 - area.OffsetY;
 
                 // The buffer covers only the printable area. It starts white, so anything left
                 // unpainted prints as paper.
                 var grey = new byte[area.Width * area.Height];
                 Array.Fill(grey, (byte)255);
 
-                Draw(page, grey, area.Width, area.Height, x, y, rendered, outer, Pdfium.Crisp);
+                Draw(page, grey, area.Width, area.Height, x, y, pw, ph, Pdfium.Crisp);
 
                 // The room check uses the source page, not this buffer.
                 if (addLogo && HasRoom(page, w, h))
-                    DrawLogo(grey, area, x, y, rendered, outer, w, h);
+                    DrawLogo(grey, area, x, y, pw, ph, w, h);
 
                 var black = new bool[grey.Length];
                 // Grey 159 becomes a black dot, 160 stays paper.

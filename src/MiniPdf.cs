@@ -65,9 +65,9 @@ public static class MiniPdf
     {
         const double emPerGlyph = 0.72, markToText = 0.35;
         double fontSize = height * emPerGlyph;
-        double gliphsAdvanceEm = 11.392; // width of "Booked with DrariRo" in em
+        double glyphsAdvanceEm = 11.392; // width of "Booked with DrariRo" in em
         // With height 20, fontSize is 14.4 and width is 20 + 7 + 164.04 = 191.04.
-        double width = height + markToText * height + gliphsAdvanceEm * fontSize;
+        double width = height + markToText * height + glyphsAdvanceEm * fontSize;
         double x = centerX - width / 2;
         return Mark(x, centerY - height / 2, height)
             + "0 g " + Text("Booked with DrariRo", true, fontSize, x + height + markToText * height,

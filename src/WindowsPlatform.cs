@@ -145,10 +145,10 @@ public sealed partial class WindowsPlatform : IPlatform
         {
             using var label = new LabelDocument(pdf, addLogo: true);
             // The first page's size decides the paper for the whole job.
-            var sizes = label.PaperOf(0)
+            var paper = label.PaperOf(0)
                 ?? throw new AppError("This label isn't 4x6 or A4. " +
                     "Use Print Label in DrariRo.");
-            var (width, height) = Hundredths(sizes);
+            var (width, height) = Hundredths(paper);
             using var document = new PrintDocument
             {
                 DocumentName = title,
@@ -171,8 +171,8 @@ public sealed partial class WindowsPlatform : IPlatform
 
             // When the queue lists no close size, the exact size is requested by name. The page
             // check below still decides whether printing goes ahead.
-            document.DefaultPageSettings.PaperSize = FindPaper(document.PrinterSettings, sizes)
-                ?? new PaperSize("DrariRo " + Papers.Name(sizes), width, height);
+            document.DefaultPageSettings.PaperSize = FindPaper(document.PrinterSettings, paper)
+                ?? new PaperSize("DrariRo " + Papers.Name(paper), width, height);
             document.DefaultPageSettings.Landscape = false;
             document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
             var page = 0;
@@ -185,10 +185,10 @@ public sealed partial class WindowsPlatform : IPlatform
                 {
                     area = Gdi.Area(hdc);
                     // Never a copy "fitted" to whatever the page turns out to hold.
-                    if (saveTo is null && !area.Fits(sizes))
+                    if (saveTo is null && !area.Fits(paper))
                     {
-                        refused = $"The printer didn't accept {Papers.Name(sizes)} paper. Set its paper size " +
-                            $"to {Papers.Name(sizes)}, then print a test label.";
+                        refused = $"The printer didn't accept {Papers.Name(paper)} paper. Set its paper size " +
+                            $"to {Papers.Name(paper)}, then print a test label.";
                         // Cancelling before drawing leaves drawn false on the first page, so the
                         // result is Failed with this message.
                         e.Cancel = true;

@@ -19,8 +19,8 @@ internal sealed record Queue(string Name, int Dpi, int Margin, List<PaperSize> S
             .Select(line => line.Split('|', StringSplitOptions.TrimEntries))
             .Select(part => new Queue(part[0], int.Parse(part[1]), int.Parse(part[2]),
                 part[3].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(size => size.Split(' ')).Select(size => (size[0], size[1].Split('x')))
-                    .Select(size => new PaperSize(size.Item1, int.Parse(size.Item2[0]), int.Parse(size.Item2[1])))
+                    .Select(size => size.Split(' ')).Select(size => (Name: size[0], Sides: size[1].Split('x')))
+                    .Select(size => new PaperSize(size.Name, int.Parse(size.Sides[0]), int.Parse(size.Sides[1])))
                     .ToList()))
             .ToList();
 
