@@ -256,7 +256,7 @@ public sealed class MainWindow : Window
                 : $"Labels print at the Label Size in DrariRo Settings: {Papers.Name(app.Paper)}.";
             paperNote.Opacity = app.Unsupported ? 1 : .75;
             if (app.Unsupported)
-                paperNote.Foreground = new SolidColorBrush(Color.FromRgb(229, 72, 63));
+                paperNote.Foreground = new SolidColorBrush(Mark.Red);
             else
                 paperNote.ClearValue(TextBlock.ForegroundProperty);
             auto.IsChecked = app.Auto;
