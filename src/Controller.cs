@@ -196,8 +196,7 @@ public sealed class Controller {
     Message = "";
     Changed?.Invoke();
     try {
-      var probe = new Api(server, null);
-      var (paired, branch) = await probe.Pair(code, Environment.MachineName);
+      var (paired, branch) = await new Api(server, null).Pair(code, Environment.MachineName);
       try {
         platform.SaveToken(paired);   // an unsaveable token isn't used, or it would be forgotten on restart
       } catch (Exception) {
